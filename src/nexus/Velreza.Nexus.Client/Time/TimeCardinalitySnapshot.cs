@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace Velreza.Nexus.Client.Time;
+
+/// <summary>
+/// Result of <see cref="NexusTimeClient.Cardinality"/> — active series count and
+/// the server-ranked top metrics by series count for the requested pool.
+/// </summary>
+public sealed record TimeCardinalitySnapshot(
+    long ActiveSeriesCount,
+    long TotalSampleCount,
+    IReadOnlyList<TimeMetricCardinality> TopMetricsBySeriesCount);
