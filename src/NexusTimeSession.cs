@@ -4,7 +4,7 @@ using Google.Protobuf;
 using Grpc.Core;
 using Lorrovex.Nexus.Wire.V1;
 using Velreza.Time;
-using Velreza.Result;
+using Velreza.Results;
 
 namespace Velreza.Nexus.Client.Time
 {

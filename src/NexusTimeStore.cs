@@ -3,7 +3,7 @@ using Grpc.Core;
 using Grpc.Net.Client;
 using Lorrovex.Nexus.Wire.V1;
 using Velreza.Time;
-using Velreza.Result;
+using Velreza.Results;
 
 namespace Velreza.Nexus.Client.Time
 {

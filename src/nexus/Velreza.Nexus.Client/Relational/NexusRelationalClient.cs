@@ -1,7 +1,7 @@
 using Grpc.Core;
 using Grpc.Net.Client;
 using Lorrovex.Nexus.Wire.V1;
-using Velreza.Result;
+using Velreza.Results;
 
 namespace Velreza.Nexus.Client.Relational;
 

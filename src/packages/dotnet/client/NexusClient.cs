@@ -6,8 +6,8 @@ using Velreza.Nexus.Client.Document;
 using Velreza.Nexus.Client.Graph;
 using Velreza.Nexus.Client.Relational;
 using Velreza.Nexus.Client.Time;
-using Velreza.Result;
-using Velreza.Result.Errors;
+using Velreza.Results;
+using Velreza.Results.Errors;
 using Velreza.Time;
 
 namespace Velreza.Nexus.Client;

@@ -1,4 +1,4 @@
-using Velreza.Result;
+using Velreza.Results;
 
 namespace Velreza.Nexus.Client;
 

@@ -1,4 +1,4 @@
-using Velreza.Result.Errors;
+using Velreza.Results.Errors;
 
 namespace Velreza.Nexus.Client;
 

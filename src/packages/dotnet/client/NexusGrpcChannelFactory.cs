@@ -4,7 +4,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using Grpc.Net.Client;
 using Lorrovex.Nexus.Wire.V1;
-using Velreza.Result;
+using Velreza.Results;
 
 namespace Velreza.Nexus.Client;
 

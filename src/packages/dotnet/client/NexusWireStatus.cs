@@ -1,7 +1,7 @@
 using Grpc.Core;
 using Lorrovex.Nexus.Wire.V1;
-using Velreza.Result;
-using Velreza.Result.Errors;
+using Velreza.Results;
+using Velreza.Results.Errors;
 
 namespace Velreza.Nexus.Client;
 

@@ -1,0 +1,8 @@
+namespace Velreza.Graph;
+
+/// <summary>
+/// A graph database handle.
+/// </summary>
+public interface IGraphStore
+{
+}
