@@ -66,7 +66,7 @@ public sealed class TimeEngineService : NexusTimeEngineService.NexusTimeEngineSe
     public override Task<TimeQueryRangeResponse> QueryRange(TimeQueryRangeRequest request, ServerCallContext context) =>
         Run(context, db =>
         {
-            if (FindSeries(db, request.SeriesId) is not { } series)
+            if (ById(db.Series, request.SeriesId) is not { } series)
                 return new TimeQueryRangeResponse { Status = NotFound("series", request.SeriesId) };
             var response = new TimeQueryRangeResponse { Status = Ok };
             response.Samples.Add(series.Samples
@@ -79,7 +79,7 @@ public sealed class TimeEngineService : NexusTimeEngineService.NexusTimeEngineSe
     public override Task<TimeLastResponse> Last(TimeLastRequest request, ServerCallContext context) =>
         Run(context, db =>
         {
-            if (FindSeries(db, request.SeriesId) is not { } series)
+            if (ById(db.Series, request.SeriesId) is not { } series)
                 return new TimeLastResponse { Status = NotFound("series", request.SeriesId) };
             var last = series.Samples.MaxBy(s => s.TimestampUnixNanos);
             return new TimeLastResponse { Status = Ok, HasSample = last is not null, Sample = last };
@@ -100,7 +100,7 @@ public sealed class TimeEngineService : NexusTimeEngineService.NexusTimeEngineSe
     public override Task<TimeAppendEventResponse> AppendEvent(TimeAppendEventRequest request, ServerCallContext context) =>
         Run(context, db =>
         {
-            if (FindTable(db, request.TableId) is not { } table)
+            if (ById(db.Tables, request.TableId) is not { } table)
                 return new TimeAppendEventResponse { Status = NotFound("table", request.TableId) };
             var stored = new TimeWideEventWire { EventId = ++db.LastEventId, TimestampUnixNanos = request.TimestampUnixNanos };
             stored.Cells.Add(request.Cells);
@@ -119,7 +119,7 @@ public sealed class TimeEngineService : NexusTimeEngineService.NexusTimeEngineSe
     public override Task<TimeSearchFullTextResponse> SearchFullText(TimeSearchFullTextRequest request, ServerCallContext context) =>
         Run(context, db =>
         {
-            if (FindTable(db, request.TableId) is not { } table)
+            if (ById(db.Tables, request.TableId) is not { } table)
                 return new TimeSearchFullTextResponse { Status = NotFound("table", request.TableId) };
             var words = Words(request.Query);
             var response = new TimeSearchFullTextResponse { Status = Ok };
@@ -182,7 +182,7 @@ public sealed class TimeEngineService : NexusTimeEngineService.NexusTimeEngineSe
     private Task<TimeAppendResponse> AppendSamples(ServerCallContext context, ulong seriesId, IEnumerable<TimeSampleWire> samples) =>
         Run(context, db =>
         {
-            if (FindSeries(db, seriesId) is not { } series)
+            if (ById(db.Series, seriesId) is not { } series)
                 return new TimeAppendResponse { Status = NotFound("series", seriesId) };
             series.Samples.AddRange(samples);
             return new TimeAppendResponse { Status = Ok };
@@ -191,7 +191,7 @@ public sealed class TimeEngineService : NexusTimeEngineService.NexusTimeEngineSe
     private Task<TimeEventsResponse> FindEvents(ServerCallContext context, ulong tableId, int limit, Func<TimeWideEventWire, bool> match) =>
         Run(context, db =>
         {
-            if (FindTable(db, tableId) is not { } table)
+            if (ById(db.Tables, tableId) is not { } table)
                 return new TimeEventsResponse { Status = NotFound("table", tableId) };
             var response = new TimeEventsResponse { Status = Ok };
             response.Events.Add(table.Events.Where(match).OrderBy(e => e.TimestampUnixNanos).Take(limit));
@@ -205,11 +205,8 @@ public sealed class TimeEngineService : NexusTimeEngineService.NexusTimeEngineSe
             return Task.FromResult(work(db));
     }
 
-    private static Series? FindSeries(TimeDatabase db, ulong id) =>
-        id >= 1 && id <= (ulong)db.Series.Count ? db.Series[(int)id - 1] : null;
-
-    private static Table? FindTable(TimeDatabase db, ulong id) =>
-        id >= 1 && id <= (ulong)db.Tables.Count ? db.Tables[(int)id - 1] : null;
+    private static T? ById<T>(List<T> items, ulong id) where T : class =>
+        id >= 1 && id <= (ulong)items.Count ? items[(int)id - 1] : null;
 
     private static NexusStatus NotFound(string kind, ulong id) =>
         new() { Code = "TIME_UNKNOWN_ID", Message = $"No {kind} with id {id} in this database." };
