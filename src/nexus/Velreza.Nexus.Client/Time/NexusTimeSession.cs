@@ -150,7 +150,7 @@ namespace Velreza.Nexus.Client.Time
             {
                 var r = _client.Last(new TimeLastRequest { SeriesId = seriesId }, Metadata());
                 TimeSample? sample = r.HasSample
-                    ? (TimeSample?)new TimeSample(r.Sample.TimestampUnixNanos, r.Sample.Value)
+                    ? new TimeSample(r.Sample.TimestampUnixNanos, r.Sample.Value)
                     : null;
                 return NexusWireStatus.ToResult(r.Status, sample);
             });
@@ -335,7 +335,7 @@ namespace Velreza.Nexus.Client.Time
         private Metadata Metadata() => NexusCallMetadata.Build(_databaseName, _bearerToken);
 
         private Result EnsureNotDisposed() =>
-            _disposed ? Result.Error(NexusErrors.Error("Time session is disposed.", "NXS_DISPOSED")) : Result.Success();
+            _disposed ? Result.Error(NexusErrors.Error("Time session is disposed.", NexusErrors.Disposed)) : Result.Success();
 
         private static Result Invoke(System.Func<Result> call)
         {

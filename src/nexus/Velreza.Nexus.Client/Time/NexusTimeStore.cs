@@ -34,7 +34,7 @@ namespace Velreza.Nexus.Client.Time
             if (reachable.IsError(out var pingError))
                 return Result.Error<ITimeSession>(pingError);
             if (reachable.Value)
-                return Result.Error<ITimeSession>(NexusErrors.Error($"Time database '{name}' already answers to Ping. Nexus Ping is engine-level, not per-database, so Create cannot distinguish a fresh logical database — use OpenOrCreate.", "NXS_ALREADY_EXISTS"));
+                return Result.Error<ITimeSession>(NexusErrors.Error($"Time database '{name}' already answers to Ping. Nexus Ping is engine-level, not per-database, so Create cannot distinguish a fresh logical database — use OpenOrCreate.", NexusErrors.AlreadyExists));
 
             return OpenCore(name);
         }
@@ -58,7 +58,7 @@ namespace Velreza.Nexus.Client.Time
             if (reachable.IsError(out var pingError))
                 return Result.Error<ITimeSession>(pingError);
             if (!reachable.Value)
-                return Result.Error<ITimeSession>(NexusErrors.Error($"Time engine ping failed for database '{name}'.", "NXS_UNAVAILABLE"));
+                return Result.Error<ITimeSession>(NexusErrors.Error($"Time engine ping failed for database '{name}'.", NexusErrors.Unavailable));
             return Result.Success<ITimeSession>(new NexusTimeSession(_client, name, _bearerToken));
         }
 
@@ -81,7 +81,7 @@ namespace Velreza.Nexus.Client.Time
             {
                 if (!string.IsNullOrWhiteSpace(_defaultDatabaseName))
                     return Result.Success(_defaultDatabaseName);
-                return Result.Error<string>(NexusErrors.Error("Logical database name is required.", "NXS_INVALID_ARGUMENT"));
+                return Result.Error<string>(NexusErrors.Error("Logical database name is required.", NexusErrors.InvalidArgument));
             }
 
             return Result.Success(databaseFilePath.Trim());
