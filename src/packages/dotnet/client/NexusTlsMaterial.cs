@@ -44,11 +44,11 @@ public sealed class NexusTlsMaterial
         var ca = Environment.GetEnvironmentVariable("NEXUS_TLS_CA_FILE");
         var cert = Environment.GetEnvironmentVariable("NEXUS_TLS_CLIENT_CERT_FILE");
         var key = Environment.GetEnvironmentVariable("NEXUS_TLS_CLIENT_KEY_FILE");
-        var requireMtls = Environment.GetEnvironmentVariable("NEXUS_TLS_MODE")
+        var tlsMode = Environment.GetEnvironmentVariable("NEXUS_TLS_MODE")
             ?? string.Empty;
 
-        var useHttps = string.IsNullOrWhiteSpace(requireMtls)
-            || string.Equals(requireMtls, "https", StringComparison.OrdinalIgnoreCase);
+        var useHttps = string.IsNullOrWhiteSpace(tlsMode)
+            || string.Equals(tlsMode, "https", StringComparison.OrdinalIgnoreCase);
 
         if (string.IsNullOrWhiteSpace(ca)
             || string.IsNullOrWhiteSpace(cert)
